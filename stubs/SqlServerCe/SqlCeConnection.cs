@@ -69,11 +69,12 @@ namespace System.Data.SqlServerCe
 
         /// <summary>
         /// Fails, as SQL Server Compact does, for a missing file, a file that is no database and a
-        /// wrong password.
+        /// wrong password. Text compares without regard to case, as in a Compact database.
         /// </summary>
         public override void Open()
         {
             base.Open();
+            this.CreateCollation("BINARY", (a, b) => string.Compare(a, b, StringComparison.OrdinalIgnoreCase));
             try
             {
                 using (SqliteCommand comm = base.CreateCommand())
