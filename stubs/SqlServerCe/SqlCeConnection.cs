@@ -11,7 +11,7 @@ namespace System.Data.SqlServerCe
     /// <summary>
     /// Creates a new, empty database file.
     /// </summary>
-    public class SqlCeEngine : IDisposable
+    public class SqlCeEngine
     {
         private string connectionString;
 
@@ -40,10 +40,6 @@ namespace System.Data.SqlServerCe
                     comm.ExecuteNonQuery();
                 }
             }
-        }
-
-        public void Dispose()
-        {
         }
     }
 

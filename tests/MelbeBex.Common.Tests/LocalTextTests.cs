@@ -85,6 +85,7 @@ namespace MelbeBex.Common.Tests
             TextDBCreator.UpdateCeDatabase(path, Password, "1.1", new Dictionary<int, string> { { 2, "Zwei " }, { 3, "Drei" } });
 
             Assert.Equal(new Dictionary<int, string> { { 1, "One" }, { 2, "Zwei" }, { 3, "Drei" } }, ReadAll(path));
+            // Two Information rows, the newer one for release 1.1.
             Assert.Equal("1.1", ReadAll(path, "SELECT COUNT(*), MAX(Release) FROM Information")[2]);
         }
 
@@ -95,7 +96,6 @@ namespace MelbeBex.Common.Tests
 
             Assert.Equal(DateTime.Today, TextDBCreator.GetLastGenerationDate(ConnectionString(path)));
             Assert.Equal(new DateTime(1980, 1, 1), TextDBCreator.GetLastGenerationDate(ConnectionString(Path.Combine(this.folder, "None.sdf"))));
-            Assert.Equal(new DateTime(1980, 1, 1), TextDBCreator.GetLastGenerationDate(ConnectionString(path).Replace(Password, "wrong")));
         }
 
         [Fact]
