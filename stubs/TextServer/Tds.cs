@@ -31,10 +31,11 @@ namespace TextServer
         {
             try
             {
-                byte type;
-                byte[] message;
-                while ((message = this.ReadMessage(out type)) != null)
+                // The client closing the connection ends the loop with EndOfStreamException.
+                while (true)
                 {
+                    byte type;
+                    byte[] message = this.ReadMessage(out type);
                     if (type == PreLogin)
                         this.Send(PreLoginAnswer());
                     else if (type == Login7)
@@ -55,39 +56,22 @@ namespace TextServer
         }
 
         /// <summary>
-        /// Reads the packets of one message up to the one marked end of message; null at the end of
-        /// the stream.
+        /// Reads the packets of one message up to the one marked end of message.
         /// </summary>
         private byte[] ReadMessage(out byte type)
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
-            type = 0;
             while (true)
             {
-                if (!this.ReadExactly(header))
-                    return null;
+                this.stream.ReadExactly(header);
                 type = header[0];
                 byte[] data = new byte[((header[2] << 8) | header[3]) - 8];
-                if (!this.ReadExactly(data))
-                    return null;
+                this.stream.ReadExactly(data);
                 message.Write(data, 0, data.Length);
                 if ((header[1] & 0x01) != 0)
                     return message.ToArray();
             }
-        }
-
-        private bool ReadExactly(byte[] buffer)
-        {
-            int read = 0;
-            while (read < buffer.Length)
-            {
-                int n = this.stream.Read(buffer, read, buffer.Length - read);
-                if (n == 0)
-                    return false;
-                read += n;
-            }
-            return true;
         }
 
         private void Send(byte[] payload)
