@@ -105,12 +105,17 @@ namespace MelbeBex.Common.Tests
             List<Language> languages = this.provider.GetAllLanguagesFromCentralDB();
 
             Assert.Equal(new[] { "ENG 4 English", "SWE 7 Svenska" }, languages.Select(l => l.Code + " " + l.LanguageId + " " + l));
+            // More calls than SqlClient's pool holds connections.
+            for (int i = 0; i < 101; i++)
+                Assert.Equal(2, this.provider.GetAllLanguagesFromCentralDB().Count);
         }
 
         [Fact]
         public void GetTestiska_KeepsTheFirstTextOfEachId()
         {
             Assert.Equal(new Dictionary<int, string> { { 1, "Start" }, { 2, "Utveckling" }, { 3, "Stopp" } }, this.provider.GetTestiska());
+            for (int i = 0; i < 101; i++)
+                Assert.Equal(3, this.provider.GetTestiska().Count);
         }
     }
 
@@ -129,8 +134,8 @@ namespace MelbeBex.Common.Tests
             {
                 provider.UseCentralTextDB = false;
             }
-            Exception e = Assert.Throws<Exception>(() => provider.GetAllTextsFromTheEntireDatabase(4, true, false));
-            Assert.Equal("textserver.example NOT ACCESSABLE!", e.Message);
+            // textserver.example resolves, so the connection error itself comes through.
+            Assert.Throws<SqlException>(() => provider.GetAllTextsFromTheEntireDatabase(4, true, false));
         }
     }
 }

@@ -243,7 +243,10 @@ namespace MelbeBex.Common.External.Text
                 lock (dbLock)
                 {
                     if (localTextCommand == null)
-                        return GetTextENG(id);
+                    {
+                        string txtENG = GetTextENG(id);
+                        return txtENG.Length == 0 ? altText : txtENG;
+                    }
 
                     string txto = string.Empty;
                     string textsel = "SELECT Value FROM Texts WHERE ID=@id";
@@ -391,25 +394,28 @@ namespace MelbeBex.Common.External.Text
 
             try
             {
-                this.localTextCommand.Parameters.Clear();
-                if (exactSearch)
+                lock (dbLock)
                 {
-                    this.localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value = @search";
-                    this.localTextCommand.Parameters.Add(new SqlCeParameter("search", searchFor ?? string.Empty));
-                }
-                else
-                {
-                    this.localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value LIKE @search";
-                    this.localTextCommand.Parameters.Add(new SqlCeParameter("search", "%" + searchFor + "%"));
-                }
-
-                using (var reader = localTextCommand.ExecuteReader())
-                {
-                    while (reader.Read())
+                    this.localTextCommand.Parameters.Clear();
+                    if (exactSearch)
                     {
-                        // Assumes column 0 is ID and column 1 is Value, which is the order used by
-                        // CREATE TABLE in TextDBCreator.
-                        dic.Add(reader.GetInt32(0), reader.GetString(1));
+                        this.localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value = @search";
+                        this.localTextCommand.Parameters.Add(new SqlCeParameter("search", searchFor ?? string.Empty));
+                    }
+                    else
+                    {
+                        this.localTextCommand.CommandText = "SELECT * FROM Texts WHERE Value LIKE @search";
+                        this.localTextCommand.Parameters.Add(new SqlCeParameter("search", "%" + searchFor + "%"));
+                    }
+
+                    using (var reader = localTextCommand.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            // Assumes column 0 is ID and column 1 is Value, which is the order used by
+                            // CREATE TABLE in TextDBCreator.
+                            dic.Add(reader.GetInt32(0), reader.GetString(1));
+                        }
                     }
                 }
             }
@@ -452,36 +458,38 @@ namespace MelbeBex.Common.External.Text
                 }
                 catch (Exception e)
                 {
-                    // If the name resolves, the original error is rethrown. That rethrow lands in
-                    // the inner catch as well, so any failure surfaces as "NOT ACCESSABLE".
+                    // If the name resolves, the original error is rethrown.
                     try
                     {
                         Dns.GetHostEntry("textserver.example");
-                        throw e;
                     }
                     catch
                     {
                         throw new Exception("textserver.example NOT ACCESSABLE!");
                     }
+                    throw e;
                 }
             }
             else
             {
-                DbCommand comm = localTextCommand;
-                // Language 4 reads the English database and every other ID reads the selected one.
-                // The local path therefore ignores language_id beyond that choice.
-                if(language_id == 4)
+                lock (dbLock)
                 {
-                    comm = localTextCommandENG;
-                }
-                
-                comm.CommandText = "SELECT * FROM Texts";
-
-                using (var reader = comm.ExecuteReader())
-                {
-                    while (reader.Read())
+                    DbCommand comm = localTextCommand;
+                    // Language 4 reads the English database and every other ID reads the selected one.
+                    // The local path therefore ignores language_id beyond that choice.
+                    if(language_id == 4)
                     {
-                        dic.Add(reader.GetInt32(0), reader.GetString(1));
+                        comm = localTextCommandENG;
+                    }
+                
+                    comm.CommandText = "SELECT * FROM Texts";
+
+                    using (var reader = comm.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            dic.Add(reader.GetInt32(0), reader.GetString(1));
+                        }
                     }
                 }
             }
@@ -540,12 +548,12 @@ namespace MelbeBex.Common.External.Text
                     try
                     {
                         Dns.GetHostEntry("textserver.example");
-                        throw e;
                     }
                     catch
                     {
                         throw new Exception("textserver.example NOT ACCESSABLE!");
                     }
+                    throw e;
                 }
             }
             else
@@ -610,17 +618,21 @@ namespace MelbeBex.Common.External.Text
         public List<Language> GetAllLanguagesFromCentralDB()
         {
             List<Language> listlangs = new List<Language>();
-            SqlConnection conn = new SqlConnection(centralDatabaseConnectionString);
-            conn.Open();
-
-            SqlCommand comm = new SqlCommand("LanguageSelect", conn);
-            comm.CommandType = CommandType.StoredProcedure;
-
-            using (SqlDataReader sdr = comm.ExecuteReader())
+            using (SqlConnection conn = new SqlConnection(centralDatabaseConnectionString))
             {
-                while (sdr.Read())
+                conn.Open();
+
+                using (SqlCommand comm = new SqlCommand("LanguageSelect", conn))
                 {
-                    listlangs.Add(new Language(sdr["LanguageShort"].ToString(), sdr.GetInt32(0), sdr["Language"].ToString(), "", "", ""));
+                    comm.CommandType = CommandType.StoredProcedure;
+
+                    using (SqlDataReader sdr = comm.ExecuteReader())
+                    {
+                        while (sdr.Read())
+                        {
+                            listlangs.Add(new Language(sdr["LanguageShort"].ToString(), sdr.GetInt32(0), sdr["Language"].ToString(), "", "", ""));
+                        }
+                    }
                 }
             }
 
@@ -633,18 +645,20 @@ namespace MelbeBex.Common.External.Text
         public Dictionary<int, string> GetTestiska()
         {
             Dictionary<int, string> listlangs = new Dictionary<int, string>();
-            SqlConnection conn = new SqlConnection(centralDatabaseConnectionString);
-            conn.Open();
-            using (SqlCommand comm = new SqlCommand("GetTestiska", conn))
+            using (SqlConnection conn = new SqlConnection(centralDatabaseConnectionString))
             {
-                comm.CommandType = CommandType.StoredProcedure;
-                comm.CommandTimeout = 300;
-                using (SqlDataReader sdr = comm.ExecuteReader())
+                conn.Open();
+                using (SqlCommand comm = new SqlCommand("GetTestiska", conn))
                 {
-                    while (sdr.Read())
+                    comm.CommandType = CommandType.StoredProcedure;
+                    comm.CommandTimeout = 300;
+                    using (SqlDataReader sdr = comm.ExecuteReader())
                     {
-                        if (!(listlangs.ContainsKey(sdr.GetInt32(0))))
-                            listlangs.Add(sdr.GetInt32(0), sdr.GetString(1));
+                        while (sdr.Read())
+                        {
+                            if (!(listlangs.ContainsKey(sdr.GetInt32(0))))
+                                listlangs.Add(sdr.GetInt32(0), sdr.GetString(1));
+                        }
                     }
                 }
             }
