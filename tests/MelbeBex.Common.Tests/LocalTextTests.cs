@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using System.Data.SqlServerCe;
 using MelbeBex.Common;
@@ -146,8 +145,13 @@ namespace MelbeBex.Common.Tests
             Assert.Equal(new Dictionary<int, string> { { 3, "Start" } }, provider.GetTextsAndIDs("start", true));
             Assert.Equal(new[] { 1, 2 }, provider.GetTextsAndIDs("ENGINE", false).Keys);
             // GetText on other threads uses the same command.
-            Parallel.For(0, 2000, i => Assert.Equal(i % 2 == 0 ? "Start" : "1 2",
-                i % 2 == 0 ? provider.GetText(3, "alt") : string.Join(" ", provider.GetTextsAndIDs("ENGINE", false).Keys)));
+            Parallel.For(0, 2000, i =>
+            {
+                if (i % 2 == 0)
+                    Assert.Equal("Start", provider.GetText(3, "alt"));
+                else
+                    Assert.Equal(new[] { 1, 2 }, provider.GetTextsAndIDs("ENGINE", false).Keys);
+            });
         }
 
         [Fact]
@@ -161,8 +165,13 @@ namespace MelbeBex.Common.Tests
             Assert.Equal(new Dictionary<int, string> { { 1, "One" }, { 2, "Two" } }, provider.GetAllTextsFromTheEntireDatabase(4, false, false));
             Assert.Equal(new Dictionary<int, string> { { 1, "Ett" } }, provider.GetAllTextsFromTheEntireDatabase(7, false, false, DateTime.Today));
             // GetText on other threads uses the same command.
-            Parallel.For(0, 2000, i => Assert.Equal(i % 2 == 0 ? "Ett" : "1",
-                i % 2 == 0 ? provider.GetText(1, "alt") : string.Join(" ", provider.GetAllTextsFromTheEntireDatabase(7, false, false).Keys)));
+            Parallel.For(0, 2000, i =>
+            {
+                if (i % 2 == 0)
+                    Assert.Equal("Ett", provider.GetText(1, "alt"));
+                else
+                    Assert.Equal(new Dictionary<int, string> { { 1, "Ett" } }, provider.GetAllTextsFromTheEntireDatabase(7, false, false));
+            });
         }
 
         [Fact]
