@@ -212,11 +212,8 @@ namespace MelbeBex.Common.External.Text
 
         public string GetText(string id, string altText)
         {
-            int idInt;
             // Unlike GetText(string), this throws FormatException for a non-numeric ID.
-            idInt = int.Parse(id);
-
-            return GetText(idInt, altText);
+            return GetText(int.Parse(id), altText);
         }
 
         /// <summary>
@@ -248,10 +245,8 @@ namespace MelbeBex.Common.External.Text
                         return txtENG.Length == 0 ? altText : txtENG;
                     }
 
-                    string txto = string.Empty;
-                    string textsel = "SELECT Value FROM Texts WHERE ID=@id";
-
-                    this.localTextCommand.CommandText = textsel;
+                    string text = string.Empty;
+                    this.localTextCommand.CommandText = "SELECT Value FROM Texts WHERE ID=@id";
                     this.localTextCommand.Parameters.Clear();
                     // The ID is bound as a string parameter, so the provider converts it for the
                     // comparison with the int ID column.
@@ -262,7 +257,7 @@ namespace MelbeBex.Common.External.Text
                     {
                         if (reader.Read())
                         {
-                            txto = reader.GetString(0);
+                            text = reader.GetString(0);
                         }
                         else
                         {
@@ -271,11 +266,11 @@ namespace MelbeBex.Common.External.Text
                     }
 
                     if (!hitInNative)
-                        txto = GetTextENG(id);
+                        text = GetTextENG(id);
 
                     // Missing IDs are appended one per line to the log file when logging is
                     // enabled.
-                    if (txto.Length == 0)
+                    if (text.Length == 0)
                     {
                         if (this.logNotFoundTexts)
                         {
@@ -287,10 +282,10 @@ namespace MelbeBex.Common.External.Text
                             }
 
                         }
-                        txto = altText;
+                        text = altText;
                     }
 
-                    return txto;
+                    return text;
                 }
             }
             catch 
@@ -322,14 +317,12 @@ namespace MelbeBex.Common.External.Text
             // Returns an empty string when no English database is open or the ID is absent.
             lock (dbLock)
             {
-                string txto = string.Empty;
+                string text = string.Empty;
 
                 if (localTextCommandENG == null)
                     return "";
 
-                string textsel = "SELECT Value FROM Texts WHERE ID=@id";
-
-                this.localTextCommandENG.CommandText = textsel;
+                this.localTextCommandENG.CommandText = "SELECT Value FROM Texts WHERE ID=@id";
                 this.localTextCommandENG.Parameters.Clear();
                 this.localTextCommandENG.Parameters.Add(new SqlCeParameter("id", id.ToString()));
 
@@ -337,11 +330,11 @@ namespace MelbeBex.Common.External.Text
                 {
                     if (reader.Read())
                     {
-                        txto = reader.GetString(0);
+                        text = reader.GetString(0);
                     }
                 }
 
-                return txto;
+                return text;
             }
         }
 
@@ -644,7 +637,7 @@ namespace MelbeBex.Common.External.Text
         /// </summary>
         public Dictionary<int, string> GetTestiska()
         {
-            Dictionary<int, string> listlangs = new Dictionary<int, string>();
+            Dictionary<int, string> texts = new Dictionary<int, string>();
             using (SqlConnection conn = new SqlConnection(centralDatabaseConnectionString))
             {
                 conn.Open();
@@ -656,13 +649,13 @@ namespace MelbeBex.Common.External.Text
                     {
                         while (sdr.Read())
                         {
-                            if (!(listlangs.ContainsKey(sdr.GetInt32(0))))
-                                listlangs.Add(sdr.GetInt32(0), sdr.GetString(1));
+                            if (!(texts.ContainsKey(sdr.GetInt32(0))))
+                                texts.Add(sdr.GetInt32(0), sdr.GetString(1));
                         }
                     }
                 }
             }
-            return listlangs;
+            return texts;
         }
 
         /// <summary>
