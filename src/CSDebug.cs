@@ -3,11 +3,11 @@ using System.Threading;
 using System.Diagnostics;
 using System.Reflection;
 
-/// <summary>
-/// Common debug class with some application specific functionality.
-/// </summary>
 namespace MelbeBex.Common
 {
+    /// <summary>
+    /// Common debug class with some application specific functionality.
+    /// </summary>
     class CSDebug
     {
         public enum LogLevels { None, Low, Normal, High, Extreme };
@@ -101,9 +101,7 @@ namespace MelbeBex.Common
         [Conditional("DEBUG")]
         public static void Write(string message)
         {
-            StackTrace st = new StackTrace();
-            StackFrame sf = st.GetFrame(1);
-            MethodBase currentMethodBase = sf.GetMethod();
+            MethodBase currentMethodBase = new StackTrace().GetFrame(1).GetMethod();
             
             message = DateTime.Now.ToLongTimeString() + " [" + ThreadName + "] [" + currentMethodBase.ReflectedType.Name + "." + currentMethodBase.Name + "] " + message;
             Debug.Write(message);
@@ -117,8 +115,7 @@ namespace MelbeBex.Common
                 LogLevels usedLevel = LogLevels.Normal;
                 if (loglevels.Length > 0)
                     usedLevel = loglevels[0];
-                StackTrace calledfromf = new StackTrace();
-                MethodBase calledfrom = calledfromf.GetFrame(1).GetMethod();
+                MethodBase calledfrom = new StackTrace().GetFrame(1).GetMethod();
 
                 PerformWriteLine(message, usedLevel, calledfrom);
             }
@@ -149,14 +146,14 @@ namespace MelbeBex.Common
             {
                 if (methods.Length > 0)
                 {
-                    String atService = methods[0].Module.Name;
-                    if (atService.StartsWith("diagnosis", StringComparison.OrdinalIgnoreCase) && ShowOutputFromDiagnosisDll == false)
+                    String moduleName = methods[0].Module.Name;
+                    if (moduleName.StartsWith("diagnosis", StringComparison.OrdinalIgnoreCase) && ShowOutputFromDiagnosisDll == false)
                         return;
-                    if (atService.StartsWith("Main", StringComparison.OrdinalIgnoreCase) && ShowOutputFromMainexe == false)
+                    if (moduleName.StartsWith("Main", StringComparison.OrdinalIgnoreCase) && ShowOutputFromMainexe == false)
                         return;
 
                     string firstnameMessage = DateTime.Now.ToLongTimeString()
-                    + " [" + atService + "] "
+                    + " [" + moduleName + "] "
                     + "[" + ThreadName + "] "
                     + "[" + methods[0].ReflectedType.Name + "." + methods[0].Name + "] ";
                      
